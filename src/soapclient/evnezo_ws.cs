@@ -208,7 +208,7 @@ namespace soapclient
             // Either one is left null when it is not given.
             if (args.Length > ARG.IDT_IDCAMPANHA) pack.begin = args[ARG.IDT_IDCAMPANHA];
             if (args.Length > ARG.EDT_EMAIL1) pack.end = args[ARG.EDT_EMAIL1];
-            MessageStatus [] result = evnezo.getMessageStatus(pack);
+            MessageStatus [] result = evnezo.getMessageStatus(pack) ?? new MessageStatus[0];
             // The header and each row end with ';' so the columns line up one to one.
             Console.WriteLine("localId;id;status;descricao;tipo;recebimento;envio;Lido;");
             for (int i = 0; i < result.Length; i++)
