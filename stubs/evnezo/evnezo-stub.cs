@@ -31,6 +31,7 @@ namespace evnezostub
     {
         const string SOAP = "http://schemas.xmlsoap.org/soap/envelope/";
         const string NS = "urn:evneZo";
+        const string ACESSO_NEGADO = "Acesso negado: cliente, usuario ou senha invalidos";
 
         static string clientId, user, pass;
         static List<MessageStatus> records = new List<MessageStatus>();
@@ -50,7 +51,7 @@ namespace evnezostub
                 foreach (string s in m.sms ?? new string[0]) destinos.Add(new KeyValuePair<evneZoTipoEnvio, string>(evneZoTipoEnvio.SMS, s));
 
                 string erro = null;
-                if (!acessoValido(pack.clientId, pack.user, pack.pass)) erro = "Acesso negado: cliente, usuario ou senha invalidos";
+                if (!acessoValido(pack.clientId, pack.user, pack.pass)) erro = ACESSO_NEGADO;
                 else if (destinos.Count == 0) erro = "Mensagem sem email ou sms de destino";
                 if (erro != null)
                 {
@@ -77,19 +78,18 @@ namespace evnezostub
             return new MessageResultArray { result = results.ToArray() };
         }
 
-        static DateTime data(string s)
-        {
-            return DateTime.Parse(s, CultureInfo.InvariantCulture);
-        }
-
         static MessageStatusArray getMessageStatus(MessageGetStatusPack pack)
         {
             if (!acessoValido(pack.clientId, pack.user, pack.pass))
-                throw new Exception("Acesso negado: cliente, usuario ou senha invalidos");
+                throw new Exception(ACESSO_NEGADO);
+            DateTime begin = pack.begin == null ? DateTime.MinValue : DateTime.Parse(pack.begin, CultureInfo.InvariantCulture);
+            DateTime end = pack.end == null ? DateTime.MaxValue : DateTime.Parse(pack.end, CultureInfo.InvariantCulture);
             var found = records.Where(r =>
-                (pack.begin == null || data(r.recebimento) >= data(pack.begin)) &&
-                (pack.end == null || data(r.recebimento) <= data(pack.end)) &&
-                (pack.tipo == evneZoTipoEnvio.TODOS || r.tipo == pack.tipo));
+            {
+                DateTime recebimento = DateTime.Parse(r.recebimento, CultureInfo.InvariantCulture);
+                return recebimento >= begin && recebimento <= end &&
+                    (pack.tipo == evneZoTipoEnvio.TODOS || r.tipo == pack.tipo);
+            });
             return new MessageStatusArray { message = found.Take(pack.limit).ToArray() };
         }
 
