@@ -282,8 +282,9 @@ namespace soapclient
             catch (Exception ex)
             {
                 // Every failure, whether SOAP, network or parsing, is reduced to its message text,
-                // and Main returns normally with exit code 0.
+                // and the process ends with exit code 3.
                 Console.WriteLine(ex.Message);
+                Environment.Exit(3);
             }
 
         }
