@@ -157,8 +157,8 @@ namespace soapclient
                 // its full length.
                 if (data[i] == null) continue;
                 binds[i] = new Binding();
-                binds[i].key = (data[i])[0];
-                binds[i].val = (data[i])[1];
+                binds[i].key = data[i][0];
+                binds[i].val = data[i][1];
             }
 
             // Identificação e senha para acesso a webservice
